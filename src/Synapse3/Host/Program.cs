@@ -91,7 +91,6 @@ namespace Synapse3.Host
             var assemblyRequested = args.RequestingAssembly;
             // Null for a load made through Assembly.Load with no calling context. Returning null
             // then lets other handlers or the default probing try.
-            assemblyRequested = args.RequestingAssembly ?? null;
             //If request assembly is null, exit, and allow someone else to resolve this dll
             if (assemblyRequested == null)
             {
