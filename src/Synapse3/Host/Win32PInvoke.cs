@@ -305,7 +305,7 @@ namespace Synapse3.Host
             /// With this fixed-size buffer, pass its byte size as deviceInterfaceDetailDataSize: 4
             /// + 256*2 for Unicode.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = BUFFER_SIZE)]
             public string DevicePath;
         }
 
@@ -363,7 +363,7 @@ namespace Synapse3.Host
         //or to a service via HandlerEx
         [DllImport(@"user32.dll", SetLastError = true)]
         public static extern IntPtr RegisterDeviceNotification(
-            IntPtr IntPtr,
+            IntPtr hRecipient,
             IntPtr NotificationFilter,
             int Flags);
 
@@ -382,7 +382,7 @@ namespace Synapse3.Host
         // Retrieves the device interface guid for HID Class the  devices.
         //https://msdn.microsoft.com/en-us/library/windows/hardware/ff538924(v=vs.85).aspx
         [DllImport("hid.dll", SetLastError = true)]
-        public static extern void HidD_GetHidGuid(out Guid Guid);
+        public static extern void HidD_GetHidGuid(out Guid hidGuid);
 
         // https://msdn.microsoft.com/en-us/library/windows/desktop/ff551069(v=vs.85).aspx
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
