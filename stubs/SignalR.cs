@@ -86,7 +86,7 @@ namespace Microsoft.AspNet.SignalR.Hubs
             var limit = GlobalHost.Configuration.MaxIncomingWebSocketMessageSize;
             if (limit.HasValue && body.Length > limit.Value)
             {
-                return new HttpResponseMessage((HttpStatusCode)413);
+                return new HttpResponseMessage(HttpStatusCode.RequestEntityTooLarge);
             }
 
             // {hub}/{method}, the part of the path after the mapped one

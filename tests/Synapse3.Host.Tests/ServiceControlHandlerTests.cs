@@ -12,7 +12,7 @@ namespace Synapse3.Host.Tests
 {
     public class ServiceControlHandlerTests : IDisposable
     {
-        private readonly SystemEventsHandler systemEvents = (SystemEventsHandler)BootStrapper.Instance.Container.GetInstance<ISystemEvents>();
+        private readonly ISystemEvents systemEvents = BootStrapper.Instance.Container.GetInstance<ISystemEvents>();
         private readonly List<string> raised = new List<string>();
         private readonly OnDisplayStateChanged display;
         private readonly OnPowerStatusChanged power;
